@@ -53,7 +53,7 @@ namespace YouxiLauncher
 
             var status = MakeCard(24, 95, 512, 92);
             status.Controls.Add(MakeLabel("服务状态", 16, 12, 200, 20, Color.FromArgb(199, 210, 254), true));
-            lblStatus = MakeLabel("检测中…", 16, 40, 480, 24);
+            lblStatus = MakeLabel("检测中…", 16, 40, 480, 44);
             lblStatus.Font = new Font("Consolas", 10f);
             status.Controls.Add(lblStatus);
             btnRefresh = MakeButton("重新检测", 400, 10, 96, 26, false);
