@@ -22,6 +22,7 @@ namespace YouxiLauncher.Tests
         static readonly string Here = AppDomain.CurrentDomain.BaseDirectory;
         static readonly string Stubs = Path.GetFullPath(Path.Combine(Here, "../../../../stubs"));
         static readonly string ClientFolder = Path.Combine(Here, "client");
+        static readonly string ClientStandIn = Path.Combine(Here, "stub", "youxi.exe");
         static readonly Color Green = Color.FromArgb(52, 211, 153), Red = Color.FromArgb(248, 113, 113);
         const string Online = "HTTP  200 · 服务端在线\r\nWS    443 端口可达";
 
@@ -118,7 +119,7 @@ namespace YouxiLauncher.Tests
         [Test]
         public void PickFillsThePathFromTheDialog()
         {
-            string exe = Path.Combine(Here, "stub", "youxi.exe");
+            string exe = ClientStandIn;
             Open();
             Dialog(() => Click("btnPick"), dialog =>
             {
@@ -141,7 +142,7 @@ namespace YouxiLauncher.Tests
         public void LaunchStartsTheClientInItsOwnFolder()
         {
             string exe = Path.Combine(ClientFolder, "youxi.exe"), log = Path.Combine(ClientFolder, "youxi.log");
-            File.Copy(Path.Combine(Here, "stub", "youxi.exe"), exe);
+            File.Copy(ClientStandIn, exe);
             Open();
             Click("btnLaunch");
             WaitUntil(() => File.Exists(log) && File.ReadAllText(log).EndsWith("\n"));
@@ -157,7 +158,7 @@ namespace YouxiLauncher.Tests
             Assert.That(Dialog(() => Call("LaunchClient")), Is.EqualTo(refused));
 
             string exe = Path.Combine(ClientFolder, "youxi.exe");
-            File.Copy(Path.Combine(Here, "stub", "youxi.exe"), exe);
+            File.Copy(ClientStandIn, exe);
             Call("SetClient", exe);
             File.Delete(exe);
             Assert.That(Dialog(() => Click("btnLaunch")), Is.EqualTo(refused));
