@@ -224,13 +224,16 @@ namespace YouxiLauncher
             catch (WebException ex)
             {
                 // GetResponse throws for non-success codes such as 404 or 500 and puts the
-                // server's response in ex.Response, so the real code can still be reported. DNS
+                // server's response in ex.Response, so the real code can still be reported; the
+                // response is disposed to free its connection. DNS
                 // failures, timeouts and TLS failures carry no response and fall to the plain
                 // message.
                 if (ex.Response is HttpWebResponse)
                 {
-                    HttpWebResponse r = (HttpWebResponse)ex.Response;
-                    return ((int)r.StatusCode).ToString() + " · 服务端异常";
+                    using (HttpWebResponse r = (HttpWebResponse)ex.Response)
+                    {
+                        return ((int)r.StatusCode).ToString() + " · 服务端异常";
+                    }
                 }
                 return "连接失败 · " + ex.Message;
             }
