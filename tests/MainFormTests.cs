@@ -119,14 +119,13 @@ namespace YouxiLauncher.Tests
         [Test]
         public void PickFillsThePathFromTheDialog()
         {
-            string exe = ClientStandIn;
             Open();
             Dialog(() => Click("btnPick"), dialog =>
             {
-                dialog.Controls.OfType<ComboBox>().First(c => c.DropDownStyle == ComboBoxStyle.DropDown).Text = exe;
+                dialog.Controls.OfType<ComboBox>().First(c => c.DropDownStyle == ComboBoxStyle.DropDown).Text = ClientStandIn;
                 dialog.Controls.OfType<Button>().First(b => b.Text == "Open").PerformClick();
             });
-            AssertClient(exe, true);
+            AssertClient(ClientStandIn, true);
         }
 
         [Test]
